@@ -12,8 +12,8 @@ namespace Solroren.Email.Composers
         public void Compose(IUmbracoBuilder builder)
         {
             // Options are read once at startup and shared; changes to configuration need a
-            // restart. If the section is absent, Get returns null and null is registered.
-            builder.Services.AddSingleton<IMailOptions>(builder.Config.GetSection(MailOptions.MailSettings).Get<MailOptions>());
+            // restart. If the section is absent, Get returns null and the defaults are used.
+            builder.Services.AddSingleton<IMailOptions>(builder.Config.GetSection(MailOptions.MailSettings).Get<MailOptions>() ?? new MailOptions());
 
             // Transient, so each consumer gets its own service instance.
             builder.Services.AddTransient<ISolrorenEmailService, SolrorenEmailService>();

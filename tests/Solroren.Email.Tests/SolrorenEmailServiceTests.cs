@@ -5,6 +5,7 @@ namespace Solroren.Email.Tests
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using Configuration;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.Extensions.Logging;
@@ -30,15 +31,18 @@ namespace Solroren.Email.Tests
             _smtp = smtp;
         }
 
-        private ISolrorenEmailService Service(int port, string user = null, string password = null)
-        {
-            var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        private ISolrorenEmailService Service(int port, string user = null, string password = null) =>
+            Provider(new Dictionary<string, string>
             {
                 ["SolrorenMailSettings:SmtpServer"] = "127.0.0.1",
                 ["SolrorenMailSettings:SmtpPort"] = port.ToString(),
                 ["SolrorenMailSettings:SmtpUsername"] = user,
                 ["SolrorenMailSettings:SmtpPassword"] = password,
-            }).Build();
+            }).GetRequiredService<ISolrorenEmailService>();
+
+        private IServiceProvider Provider(Dictionary<string, string> settings)
+        {
+            var config = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
             var services = new ServiceCollection();
             services.AddLogging(logging => logging.AddProvider(_log));
             var assembly = typeof(ISolrorenEmailService).Assembly;
@@ -46,7 +50,7 @@ namespace Solroren.Email.Tests
             var builder = new UmbracoBuilder(services, config, new TypeLoader(typeFinder, NullLogger<TypeLoader>.Instance, new[] { assembly }));
             builder.AddComposers();
             builder.Build();
-            return services.BuildServiceProvider().GetRequiredService<ISolrorenEmailService>();
+            return services.BuildServiceProvider();
         }
 
         private static EmailMessage Message(string subject, string content, params EmailToken[] tokens)
@@ -65,6 +69,9 @@ namespace Solroren.Email.Tests
             var received = _smtp.Store.Single("plain").Message;
             Assert.Equal("text/plain", received.Body.ContentType.MimeType);
             Assert.Equal("Hello Ann", received.TextBody.TrimEnd());
+
+            var defaults = Provider(new Dictionary<string, string>()).GetRequiredService<IMailOptions>();
+            Assert.Equal("localhost:25", defaults.SmtpServer + ":" + defaults.SmtpPort);
         }
 
         [Fact]
